@@ -63,7 +63,7 @@ namespace SignalStudio.Hardware.Playback {
                         phase -= 2 * Math.PI;
                     }
 
-                    data[i * 2] = value > 0 ? ((byte)(value * gain + 0.5)) : ((byte)(value * gain - 0.5));
+                    data[i * 2] = value > 0 ? ((byte)(sbyte)(value * gain + 0.5)) : ((byte)(sbyte)(value * gain - 0.5));
                     data[i * 2 + 1] = marker[i];
                 }
 
@@ -210,7 +210,7 @@ namespace SignalStudio.Hardware.Playback {
                             phase -= 2 * Math.PI;
                         }
 
-                        data[j * 2] = value > 0 ? ((byte)(value * gain + 0.5)) : ((byte)(value * gain - 0.5));
+                        data[j * 2] = value > 0 ? ((byte)(sbyte)(value * gain + 0.5)) : ((byte)(sbyte)(value * gain - 0.5));
                     }
 
                     connectionService.SendBlock(string.Format(":TRACe1:DATA 1, {0}, ", i * result.Length), data, 81920);
@@ -245,7 +245,7 @@ namespace SignalStudio.Hardware.Playback {
                             phase -= 2 * Math.PI;
                         }
 
-                        data[i * 2] = (byte)(value * gain);
+                        data[i * 2] = (byte)(sbyte)(value * gain);
                     }
 
                     connectionService.SendBlock(string.Format(":TRACe1:DATA 1, {0}, ", blockCount * result.Length), data, 81920);
