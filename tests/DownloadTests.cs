@@ -1,28 +1,14 @@
 using System;
 using System.IO;
 using System.Linq;
-using M8195A;
 using SignalStudio;
 using SignalStudio.Hardware.Playback;
 using Xunit;
 
 namespace M8195Duc.Tests
 {
-    public class DownloadTests : IDisposable
+    public class DownloadTests : DeviceTests
     {
-        private readonly Device device = new Device();
-        private readonly M8195PlaybackModel playback = Host.Playback();
-
-        public DownloadTests()
-        {
-            this.playback.M8195DucModel.Address = string.Format("TCPIP0::127.0.0.1::{0}::SOCKET", this.device.Start(0));
-        }
-
-        public void Dispose()
-        {
-            this.device.Stop();
-        }
-
         private static Complex[] Tone(int length)
         {
             return Enumerable.Repeat(new Complex(1, 0), length).ToArray();

@@ -1,26 +1,11 @@
-using System;
-using M8195A;
 using SignalStudio;
 using SignalStudio.Hardware.Playback;
 using Xunit;
 
 namespace M8195Duc.Tests
 {
-    public class InstrumentTests : IDisposable
+    public class InstrumentTests : DeviceTests
     {
-        private readonly Device device = new Device();
-        private readonly M8195PlaybackModel playback = Host.Playback();
-
-        public InstrumentTests()
-        {
-            this.playback.M8195DucModel.Address = string.Format("TCPIP0::127.0.0.1::{0}::SOCKET", this.device.Start(0));
-        }
-
-        public void Dispose()
-        {
-            this.device.Stop();
-        }
-
         // Sends are not answered: a query on the same session waits until they are done.
         private static void AssertNoError(Connection connection)
         {

@@ -13,7 +13,7 @@ namespace M8195Duc.Tests
         [Fact]
         public void TheHostFindsThePlaybackAndItsDriver()
         {
-            CompositionContainer container = Host.Compose();
+            CompositionContainer container = Example.Program.Compose();
             PlaybackModel playback = container.GetExportedValues<PlaybackModel>().Single(p => p.Name == "M8195Duc");
 
             Assert.Equal("M8195A DUC", playback.DisplayName);
