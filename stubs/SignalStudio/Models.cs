@@ -7,7 +7,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using SignalStudio.Hardware.Capture;
-using SignalStudio.Hardware.Playback;
 
 namespace SignalStudio
 {

@@ -200,10 +200,10 @@ namespace SignalStudio
         }
     }
 
-    // The fluent part that every kind of setting shares; each returns the setting's own type.
-    // Display name, category, order, visibility and read-only state are for the host's property grid,
+    // The host's extensions. The fluent part that every kind of setting shares returns the setting's own type;
+    // display name, category, order, visibility and read-only state are for the host's property grid,
     // which is not here: they are taken and not kept.
-    public static class SettingExtensions
+    public static class Extensions
     {
         public static TSetting Text<TSetting>(this TSetting setting, string displayName, string category) where TSetting : Setting
         {
