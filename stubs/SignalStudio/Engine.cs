@@ -54,8 +54,6 @@ namespace SignalStudio
         // The licence that the waveform's content needs; empty for plain IQ.
         public string Feature { get; set; } = string.Empty;
 
-        public ExportServiceBase ExportService { get; private set; }
-
         public Complex[] IQArray()
         {
             return this.iq;
@@ -66,9 +64,9 @@ namespace SignalStudio
             return this.markers;
         }
 
+        // The host exports waveforms through this service; no export is made here.
         public void UpdateExportService(ExportServiceBase exportService)
         {
-            this.ExportService = exportService;
         }
     }
 
