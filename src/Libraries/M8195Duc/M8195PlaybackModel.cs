@@ -381,8 +381,7 @@ namespace SignalStudio.Hardware.Playback {
                     instrument.UpdateModelToInstrument(this.M8195DucModel);
 
                     int state = instrument.Query("STATus:OPER:RUN:CONDition?").ToInt32();
-                    bool result = (state & 1) == 1;
-                    return result;
+                    return (state & 1) == 1;
                 }
             }
         }
@@ -421,8 +420,7 @@ namespace SignalStudio.Hardware.Playback {
                     instrument.UpdateModelToInstrument(this.M8195DucModel);
 
                     int state = instrument.Query("STATus:OPER:RUN:CONDition?").ToInt32();
-                    bool result = (state & 1) == 1;
-                    return result;
+                    return (state & 1) == 1;
                 }
             }
         }
@@ -469,17 +467,14 @@ namespace SignalStudio.Hardware.Playback {
                 awg.HardwareResource.UpdateConnection(awg);
             }
 
-            string extOptions = awg.HardwareResource.ExtOptions;
-            return extOptions;
+            return awg.HardwareResource.ExtOptions;
         }
 
         public override string CheckError(CaptureModel capture)
         {
-            string error = string.Empty;
             if (this.Frequency != capture.Frequency)
             {
-                error = (PlaybackModel.ErrorLevel.Warning).ToString() + "! Carrier frequency of AWG output is different from frquency of signal analyzer, which will cause DPD failure!";
-                return error;
+                return PlaybackModel.ErrorLevel.Warning.ToString() + "! Carrier frequency of AWG output is different from frquency of signal analyzer, which will cause DPD failure!";
             }
             return string.Empty;
         }
