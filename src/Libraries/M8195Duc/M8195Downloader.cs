@@ -24,7 +24,7 @@ namespace SignalStudio.Hardware.Playback {
 
             M8195DucModel model = this.playbackModel.M8195DucModel;
             int osr = model.OversamplingRatio;
-            long arbsize = base.Waveform.Length * osr;
+            long arbsize = this.Waveform.Length * osr;
 
             M8195Duc connectionService = connection.Get<M8195Duc>();
             connectionService.HardwareResource.UpdateConnection(connectionService);
@@ -46,7 +46,7 @@ namespace SignalStudio.Hardware.Playback {
             long maxsize = 5 * 1024 * 1024 * 4;
             if (arbsize <= maxsize) {
                 // One short waveform download
-                SmallWaveform64 input = OversampleWaveform(base.Waveform, osr);
+                SmallWaveform64 input = OversampleWaveform(this.Waveform, osr);
                 double phase = 0;
                 Complex[] iq = input.IQArray();
                 double maxabs = 0;
@@ -100,7 +100,7 @@ namespace SignalStudio.Hardware.Playback {
                 foreach (int each in factors)
                 {
                     factor /= each;
-                    if (base.Waveform.Length * factor < maxsize)
+                    if (this.Waveform.Length * factor < maxsize)
                     {
                         break;
                     }

@@ -14,9 +14,9 @@ namespace SignalStudio.Hardware.Playback {
         public M8195PlaybackModel()
         {
             this.M8195DucModelSetting = ModelBase.CreateModelSetting((M8195PlaybackModel x) => x.M8195DucModel).Init(new M8195DucModel());
-            base.Name = "M8195Duc";
-            base.DisplayName = "M8195A DUC";
-            base.Sequence = 4;
+            this.Name = "M8195Duc";
+            this.DisplayName = "M8195A DUC";
+            this.Sequence = 4;
         }
 
         // M8195DUC
