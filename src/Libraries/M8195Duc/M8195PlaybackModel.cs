@@ -467,7 +467,8 @@ namespace SignalStudio.Hardware.Playback {
                 awg.HardwareResource.UpdateConnection(awg);
             }
 
-            return awg.HardwareResource.ExtOptions;
+            string extOptions = awg.HardwareResource.ExtOptions;
+            return extOptions;
         }
 
         public override string CheckError(CaptureModel capture)
